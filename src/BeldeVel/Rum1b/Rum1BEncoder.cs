@@ -155,12 +155,14 @@ public static class Rum1BEncoder
     /// <summary>
     /// Groups elements by canonical mesh key. Shapes shared by two or more elements become
     /// prototypes with instances, and shapes used once are stored inline. The result is header +
-    /// payload, with the payload optionally gzipped.
+    /// payload, with the payload optionally gzipped. The elements' normals are encoded only with
+    /// includeNormals.
     /// </summary>
     public static Rum1BChunkResult BuildChunk(
         IReadOnlyList<Rum1BElementInput> elements,
         double linearUnitToMeters = 1.0,
-        bool gzip = false)
+        bool gzip = false,
+        bool includeNormals = true)
     {
         var groups = new Dictionary<string, List<Rum1BElementInput>>();
         // groupOrder preserves first-seen order so prototype ids and output order are
@@ -201,7 +203,7 @@ public static class Rum1BEncoder
             // Only the first member's geometry is stored. The other members are assumed identical
             // up to the dedup grid, and their own normals and material hints are dropped from the
             // blob.
-            var raw = EncodePrototypeV2(el.LocalVertices, el.Indices, el.Normals);
+            var raw = EncodePrototypeV2(el.LocalVertices, el.Indices, includeNormals ? el.Normals : null);
             protoMetaBw.Write((uint)id);
             protoMetaBw.Write((uint)protoByteOffset);
             protoMetaBw.Write((uint)raw.Length);
@@ -241,7 +243,7 @@ public static class Rum1BEncoder
         var inlineByteOffset = 0;
         foreach (var el in singletons)
         {
-            var raw = EncodePrototypeV2(el.LocalVertices, el.Indices, el.Normals);
+            var raw = EncodePrototypeV2(el.LocalVertices, el.Indices, includeNormals ? el.Normals : null);
             inlineMetaBw.Write((uint)strings.Intern(el.ElementId));
             inlineMetaBw.Write((uint)inlineByteOffset);
             inlineMetaBw.Write((uint)raw.Length);

@@ -9,7 +9,7 @@ namespace JallaTo.Services
     /// </summary>
     internal readonly struct GarbevelMeshBudget
     {
-        public GarbevelMeshBudget(int maxFacesPerSolid, int maxTrianglesPerElement, double faceTriangulationLod)
+        public GarbevelMeshBudget(int maxFacesPerSolid, int maxTrianglesPerElement, double faceTriangulationLod = 1.0)
         {
             MaxFacesPerSolid = maxFacesPerSolid;
             MaxTrianglesPerElement = maxTrianglesPerElement;

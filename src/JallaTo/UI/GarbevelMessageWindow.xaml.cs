@@ -56,4 +56,12 @@ namespace JallaTo.UI
             Close();
         }
     }
+
+    public enum GarbevelMessageKind
+    {
+        Info,
+        Success,
+        Warning,
+        Error
+    }
 }
