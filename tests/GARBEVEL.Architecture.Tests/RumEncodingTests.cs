@@ -43,29 +43,30 @@ public class RumEncodingTests
         Assert.False(RumMeshBinaryV1.TryDecodeBase64("not base64!", out _, out _, out _));
     }
 
-    private static Rum1BElementInput Input(string id, float dx, float size = 1) => new()
+    private static Rum1BElementInput Input(string id, float dx, float size = 1, float moveX = 0) => new()
     {
         ElementId = id,
         Category = "Walls",
         LocalVertices = Triangle.Select((v, k) => v * size + (k % 3 == 0 ? dx : 0)).ToArray(),
         Indices = Indices,
         Normals = Normals,
-        Transform = new float[] { 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0 },
+        Transform = new float[] { 1, 0, 0, 0, 1, 0, 0, 0, 1, moveX, 0, 0 },
         Flags = 1
     };
 
     [Fact]
     public void Identical_shapes_become_one_prototype_with_instances()
     {
-        var elements = new[] { Input("a", 0), Input("b", 50), Input("c", 0, size: 2) };
+        // "d" has a's shape offset in its own local space: sharing a's geometry would misplace it.
+        var elements = new[] { Input("a", 0), Input("b", 0, moveX: 50), Input("c", 0, size: 2), Input("d", 50) };
 
         var chunk = Rum1BEncoder.BuildChunk(elements, 0.3048);
 
         Assert.Equal(1, chunk.Prototypes);
         Assert.Equal(2, chunk.Instances);
-        Assert.Equal(1, chunk.UniqueMeshes);
-        Assert.Equal(3, chunk.Triangles);
-        Assert.Equal(new[] { "a", "b", "c" }, chunk.ElementIds);
+        Assert.Equal(2, chunk.UniqueMeshes);
+        Assert.Equal(4, chunk.Triangles);
+        Assert.Equal(new[] { "a", "b", "c", "d" }, chunk.ElementIds);
         Assert.Equal(new float[] { 0, 0, 0 }, chunk.BoundsMin);
         Assert.Equal(new float[] { 51, 2, 0 }, chunk.BoundsMax);
         Assert.True(Rum1BEncoder.BuildChunk(elements, includeNormals: false).Bytes.Length < chunk.Bytes.Length);

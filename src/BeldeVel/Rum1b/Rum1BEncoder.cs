@@ -35,7 +35,7 @@ public static class Rum1BEncoder
 
         var mn = new double[] { double.PositiveInfinity, double.PositiveInfinity, double.PositiveInfinity };
         var mx = new double[] { double.NegativeInfinity, double.NegativeInfinity, double.NegativeInfinity };
-        for (var i = 0; i < localVertices.Count; i += 3)
+        for (var i = 0; i + 2 < localVertices.Count; i += 3)
         {
             for (var k = 0; k < 3; k++)
             {
@@ -421,7 +421,7 @@ public static class Rum1BEncoder
         foreach (var el in elements)
         {
             var t = el.Transform;
-            for (var i = 0; i < el.LocalVertices.Count; i += 3)
+            for (var i = 0; i + 2 < el.LocalVertices.Count; i += 3)
             {
                 var lx = el.LocalVertices[i];
                 var ly = el.LocalVertices[i + 1];
@@ -456,16 +456,16 @@ public static class GeometryPrototypeRegistry
 
     /// <summary>
     /// Builds a string key that is equal for meshes with the same vertex count, index count,
-    /// center-relative positions on the dedup grid, and triangle set. Triangles are compared after
-    /// rotation and sorting, so their order and starting vertex don't matter, but vertex order
-    /// does.
+    /// bounding-box center and center-relative positions on the dedup grid, and triangle set.
+    /// Triangles are compared after rotation and sorting, so their order and starting vertex don't
+    /// matter, but vertex order does.
     /// </summary>
     public static string CanonicalKey(IReadOnlyList<float> localVertices, IReadOnlyList<int> indices)
     {
         var vertexCount = localVertices.Count / 3;
         var mn = new double[] { double.PositiveInfinity, double.PositiveInfinity, double.PositiveInfinity };
         var mx = new double[] { double.NegativeInfinity, double.NegativeInfinity, double.NegativeInfinity };
-        for (var i = 0; i < localVertices.Count; i += 3)
+        for (var i = 0; i + 2 < localVertices.Count; i += 3)
         {
             for (var k = 0; k < 3; k++)
             {
@@ -475,8 +475,8 @@ public static class GeometryPrototypeRegistry
             }
         }
         if (double.IsInfinity(mn[0])) { mn = new[] { 0.0, 0.0, 0.0 }; mx = new[] { 0.0, 0.0, 0.0 }; }
-        // Positions are taken relative to the bounding-box center, so translated copies of a shape
-        // share a key. Rotated copies do not.
+        // Positions are taken relative to the bounding-box center, and the center is keyed too, so
+        // a copy offset in local space gets its own key. Rotated copies do not share one either.
         var c = new[] { (mn[0] + mx[0]) / 2, (mn[1] + mx[1]) / 2, (mn[2] + mx[2]) / 2 };
         var rounded = new int[vertexCount * 3];
         for (var i = 0; i < vertexCount * 3; i++)
@@ -504,7 +504,9 @@ public static class GeometryPrototypeRegistry
         });
 
         var sb = new System.Text.StringBuilder();
-        sb.Append(vertexCount).Append(',').Append(indices.Count).Append(",v");
+        sb.Append(vertexCount).Append(',').Append(indices.Count).Append(",c");
+        foreach (var x in c) sb.Append(',').Append(Rum1BEncoder.JsRound(x / DedupGrid));
+        sb.Append(",v");
         foreach (var r in rounded) sb.Append(',').Append(r);
         sb.Append(",t");
         foreach (var t in tris) sb.Append(',').Append(t[0]).Append(',').Append(t[1]).Append(',').Append(t[2]);
