@@ -29,8 +29,10 @@ namespace JallaTo.Services
                     return settings;
 
                 var doc = JObject.Parse(File.ReadAllText(path));
+                // OHANADB_PLATFORM_URL, already in the default, overrides the file's platformUrl.
                 settings.PlatformUrl = GarbevelApiConfig.NormalizePlatformUrl(
-                    doc.Value<string>("platformUrl") ?? settings.PlatformUrl);
+                    (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("OHANADB_PLATFORM_URL"))
+                        ? doc.Value<string>("platformUrl") : null) ?? settings.PlatformUrl);
                 // Older configs may store "presentationId"/"presentationTitle"; the newer
                 // "projectId"/"projectTitle" keys win when both exist.
                 settings.ProjectId = doc.Value<int?>("projectId")

@@ -217,11 +217,12 @@ internal static class GarbevelGeometryExtractor
             GarbevelElementFilter.IsSiteHardscapeFloor(element))
         {
             // Site elements emit direct meshes first; solids are walked only when fewer than 48
-            // triangles came out, continuing from that count so the shared limit still holds.
+            // triangles came out, continuing from that count so the shared limit still holds, and
+            // without the loose meshes already emitted.
             var emittedTriangles = WalkDirectMeshesOnly(geometry, Transform.Identity, meshes, 0, budget.MaxTrianglesPerElement);
             if (emittedTriangles < 48)
             {
-                WalkGeometry(geometry, Transform.Identity, meshes, emittedTriangles, budget);
+                WalkGeometry(geometry, Transform.Identity, meshes, emittedTriangles, budget, includeLooseMeshes: false);
             }
         }
         else
@@ -488,7 +489,8 @@ internal static class GarbevelGeometryExtractor
         Transform current,
         List<RumMesh> output,
         int triangleBudget,
-        GarbevelMeshBudget budget)
+        GarbevelMeshBudget budget,
+        bool includeLooseMeshes = true)
     {
         foreach (var obj in ge)
         {
@@ -513,7 +515,8 @@ internal static class GarbevelGeometryExtractor
                         current,
                         output,
                         triangleBudget,
-                        budget);
+                        budget,
+                        includeLooseMeshes);
                 }
                 else
                 {
@@ -526,7 +529,8 @@ internal static class GarbevelGeometryExtractor
                             transformed,
                             output,
                             triangleBudget,
-                            budget);
+                            budget,
+                            includeLooseMeshes);
                     }
                 }
 
@@ -534,8 +538,8 @@ internal static class GarbevelGeometryExtractor
             }
 
             // Loose meshes next to solids (e.g. imported content) are emitted too, under the same
-            // triangle limit.
-            if (obj is Mesh mesh && mesh.NumTriangles > 0)
+            // triangle limit, unless the caller has emitted them already.
+            if (includeLooseMeshes && obj is Mesh mesh && mesh.NumTriangles > 0)
                 triangleBudget = AppendMesh(mesh, current, output, triangleBudget, budget.MaxTrianglesPerElement);
         }
 
