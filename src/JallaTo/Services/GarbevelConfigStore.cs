@@ -29,10 +29,8 @@ namespace JallaTo.Services
                     return settings;
 
                 var doc = JObject.Parse(File.ReadAllText(path));
-                // OHANADB_PLATFORM_URL, already in the default, overrides the file's platformUrl.
-                settings.PlatformUrl = GarbevelApiConfig.NormalizePlatformUrl(
-                    (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("OHANADB_PLATFORM_URL"))
-                        ? doc.Value<string>("platformUrl") : null) ?? settings.PlatformUrl);
+                // The default already resolved OHANADB_PLATFORM_URL, then this file's platformUrl.
+                settings.PlatformUrl = GarbevelApiConfig.NormalizePlatformUrl(settings.PlatformUrl);
                 // Older configs may store "presentationId"/"presentationTitle"; the newer
                 // "projectId"/"projectTitle" keys win when both exist.
                 settings.ProjectId = doc.Value<int?>("projectId")
