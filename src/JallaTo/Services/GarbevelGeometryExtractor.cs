@@ -434,19 +434,18 @@ internal static class GarbevelGeometryExtractor
         GeometryElement ge,
         Transform current,
         List<RumMesh> output,
-        int triangleBudget,
+        int emittedTriangles,
         int maxTriangles)
     {
         foreach (var obj in ge)
         {
-            // triangleBudget is the running count of triangles already emitted, not the amount
-            // left; it is returned so the caller can go on from it.
-            if (triangleBudget >= maxTriangles)
-                return triangleBudget;
+            // The running count is returned so the caller can go on from it.
+            if (emittedTriangles >= maxTriangles)
+                return emittedTriangles;
 
             if (obj is Mesh mesh && mesh.NumTriangles > 0)
             {
-                triangleBudget = AppendMesh(mesh, current, output, triangleBudget, maxTriangles);
+                emittedTriangles = AppendMesh(mesh, current, output, emittedTriangles, maxTriangles);
                 continue;
             }
 
@@ -457,11 +456,11 @@ internal static class GarbevelGeometryExtractor
                 var instanceGeometry = gInst.GetInstanceGeometry();
                 if (instanceGeometry != null)
                 {
-                    triangleBudget = WalkDirectMeshesOnly(
+                    emittedTriangles = WalkDirectMeshesOnly(
                         instanceGeometry,
                         current,
                         output,
-                        triangleBudget,
+                        emittedTriangles,
                         maxTriangles);
                 }
                 else
@@ -470,25 +469,25 @@ internal static class GarbevelGeometryExtractor
                     if (symbolGeometry != null)
                     {
                         var transformed = current.Multiply(gInst.Transform);
-                        triangleBudget = WalkDirectMeshesOnly(
+                        emittedTriangles = WalkDirectMeshesOnly(
                             symbolGeometry,
                             transformed,
                             output,
-                            triangleBudget,
+                            emittedTriangles,
                             maxTriangles);
                     }
                 }
             }
         }
 
-        return triangleBudget;
+        return emittedTriangles;
     }
 
     private static int WalkGeometry(
         GeometryElement ge,
         Transform current,
         List<RumMesh> output,
-        int triangleBudget,
+        int emittedTriangles,
         GarbevelMeshBudget budget,
         bool includeLooseMeshes = true)
     {
@@ -496,12 +495,12 @@ internal static class GarbevelGeometryExtractor
         {
             // The limit is checked before each object, so the result can only reach the limit,
             // never go past it.
-            if (triangleBudget >= budget.MaxTrianglesPerElement)
-                return triangleBudget;
+            if (emittedTriangles >= budget.MaxTrianglesPerElement)
+                return emittedTriangles;
 
             if (obj is Solid solid && solid.Faces.Size > 0)
             {
-                triangleBudget = AppendSolid(solid, current, output, triangleBudget, budget);
+                emittedTriangles = AppendSolid(solid, current, output, emittedTriangles, budget);
                 continue;
             }
 
@@ -510,11 +509,11 @@ internal static class GarbevelGeometryExtractor
                 var instanceGeometry = inst.GetInstanceGeometry();
                 if (instanceGeometry != null)
                 {
-                    triangleBudget = WalkGeometry(
+                    emittedTriangles = WalkGeometry(
                         instanceGeometry,
                         current,
                         output,
-                        triangleBudget,
+                        emittedTriangles,
                         budget,
                         includeLooseMeshes);
                 }
@@ -524,11 +523,11 @@ internal static class GarbevelGeometryExtractor
                     if (symbolGeometry != null)
                     {
                         var transformed = current.Multiply(inst.Transform);
-                        triangleBudget = WalkGeometry(
+                        emittedTriangles = WalkGeometry(
                             symbolGeometry,
                             transformed,
                             output,
-                            triangleBudget,
+                            emittedTriangles,
                             budget,
                             includeLooseMeshes);
                     }
@@ -540,17 +539,17 @@ internal static class GarbevelGeometryExtractor
             // Loose meshes next to solids (e.g. imported content) are emitted too, under the same
             // triangle limit, unless the caller has emitted them already.
             if (includeLooseMeshes && obj is Mesh mesh && mesh.NumTriangles > 0)
-                triangleBudget = AppendMesh(mesh, current, output, triangleBudget, budget.MaxTrianglesPerElement);
+                emittedTriangles = AppendMesh(mesh, current, output, emittedTriangles, budget.MaxTrianglesPerElement);
         }
 
-        return triangleBudget;
+        return emittedTriangles;
     }
 
     private static int AppendSolid(
         Solid solid,
         Transform transform,
         List<RumMesh> output,
-        int triangleBudget,
+        int emittedTriangles,
         GarbevelMeshBudget budget)
     {
         var facesEmitted = 0;
@@ -560,7 +559,7 @@ internal static class GarbevelGeometryExtractor
             // The face cap is per solid; the triangle cap is for the whole element.
             if (budget.MaxFacesPerSolid > 0 && facesEmitted >= budget.MaxFacesPerSolid)
                 break;
-            if (triangleBudget >= budget.MaxTrianglesPerElement)
+            if (emittedTriangles >= budget.MaxTrianglesPerElement)
                 break;
 
             var mesh = budget.FaceTriangulationLod < 1.0
@@ -569,24 +568,24 @@ internal static class GarbevelGeometryExtractor
             if (mesh == null || mesh.NumTriangles == 0)
                 continue;
 
-            triangleBudget = AppendMesh(
+            emittedTriangles = AppendMesh(
                 mesh,
                 transform,
                 output,
-                triangleBudget,
+                emittedTriangles,
                 budget.MaxTrianglesPerElement);
             // Faces that triangulate to nothing do not count against the face cap.
             facesEmitted++;
         }
 
-        return triangleBudget;
+        return emittedTriangles;
     }
 
     private static int AppendMesh(
         Mesh mesh,
         Transform transform,
         List<RumMesh> output,
-        int triangleBudget,
+        int emittedTriangles,
         int maxTriangles)
     {
         // Each triangle gets three vertices of its own (no sharing), so there are 9 floats per
@@ -598,7 +597,7 @@ internal static class GarbevelGeometryExtractor
         for (var index = 0; index < mesh.NumTriangles; index++)
         {
             // A mesh can be cut off partway; the triangles emitted so far are kept.
-            if (triangleBudget >= maxTriangles)
+            if (emittedTriangles >= maxTriangles)
                 break;
 
             var tri = mesh.get_Triangle(index);
@@ -611,12 +610,12 @@ internal static class GarbevelGeometryExtractor
                 indices.Add(vertexIndex++);
             }
 
-            triangleBudget++;
+            emittedTriangles++;
         }
 
         if (vertices.Count >= 9 && indices.Count >= 3)
             output.Add(new RumMesh { vertices = vertices, indices = indices });
 
-        return triangleBudget;
+        return emittedTriangles;
     }
 }
