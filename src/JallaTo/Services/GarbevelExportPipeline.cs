@@ -125,16 +125,14 @@ namespace JallaTo.Services
 
                 log?.Report("Saving the 3D model…");
 
-                string projectTitle = safeTitle;
                 // The model is written in feet with a factor of 0.3048 to metres;
                 // WriteGeometryStub repeats the same unit pair.
-                string chunksIndexPath = artifacts.WriteChunkArtifacts(
+                result.ChunksIndexPath = artifacts.WriteChunkArtifacts(
                     exportDir,
                     prefix,
                     "ft",
                     0.3048,
-                    projectTitle);
-                result.ChunksIndexPath = chunksIndexPath;
+                    safeTitle);
                 // Validation runs before any metadata is written, so a failed export leaves no
                 // metadata files.
                 if (!ValidateRum1BOutput(exportDir, prefix, out string validationError))

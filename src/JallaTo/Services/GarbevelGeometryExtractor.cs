@@ -68,11 +68,10 @@ internal static class GarbevelGeometryExtractor
                 GetTopographySolidFaceLod(estimate));
         }
 
-        // Hardscape has no face cap and a 600000 triangle limit, matching the host budget.
+        // Hardscape has no face cap and the host triangle limit.
         if (GarbevelElementFilter.IsHardscapeElement(element) || GarbevelElementFilter.IsSiteHardscapeFloor(element))
         {
-            const int hardscapeMaxTris = 600000;
-            return new GarbevelMeshBudget(0, hardscapeMaxTris);
+            return new GarbevelMeshBudget(0, HostFineMaxTrianglesPerElement);
         }
 
         var maxFaces = FineMaxFacesPerSolid;
@@ -170,10 +169,10 @@ internal static class GarbevelGeometryExtractor
         if (geometry != null)
             return geometry;
 
-        if ((GarbevelElementFilter.IsHostElement(element) ||
-             element is FamilyInstance ||
-             isTopography ||
-             isHardscape))
+        if (GarbevelElementFilter.IsHostElement(element) ||
+            element is FamilyInstance ||
+            isTopography ||
+            isHardscape)
         {
             // Reuses the same Options object, now at Fine, as the last attempt for the richer
             // element classes.
@@ -333,13 +332,12 @@ internal static class GarbevelGeometryExtractor
                     vertices.Add((float)-p.Y);
                 }
 
-                var quadStart = offset;
-                indices.Add(quadStart);
-                indices.Add(quadStart + 1);
-                indices.Add(quadStart + 2);
-                indices.Add(quadStart);
-                indices.Add(quadStart + 2);
-                indices.Add(quadStart + 3);
+                indices.Add(offset);
+                indices.Add(offset + 1);
+                indices.Add(offset + 2);
+                indices.Add(offset);
+                indices.Add(offset + 2);
+                indices.Add(offset + 3);
                 offset += 4;
             }
 

@@ -46,11 +46,10 @@ namespace JallaTo.Services
             };
 
             // This 30-minute timeout applies to every request made through this client.
-            var client = new HttpClient(handler)
+            return new HttpClient(handler)
             {
                 Timeout = TimeSpan.FromMinutes(30)
             };
-            return client;
         }
 
         static void EnsureClientHeaders(HttpClient client)
