@@ -235,13 +235,13 @@ namespace JallaTo.Services
             if (!builtIn.HasValue)
                 return false;
 
-            int bi = (int)builtIn.Value;
-            return bi == (int)BuiltInCategory.OST_PipeFitting ||
-                   bi == (int)BuiltInCategory.OST_PipeAccessory ||
-                   bi == (int)BuiltInCategory.OST_DuctFitting ||
-                   bi == (int)BuiltInCategory.OST_DuctAccessory ||
-                   bi == (int)BuiltInCategory.OST_ConduitFitting ||
-                   bi == (int)BuiltInCategory.OST_CableTrayFitting;
+            var bi = builtIn.Value;
+            return bi == BuiltInCategory.OST_PipeFitting ||
+                   bi == BuiltInCategory.OST_PipeAccessory ||
+                   bi == BuiltInCategory.OST_DuctFitting ||
+                   bi == BuiltInCategory.OST_DuctAccessory ||
+                   bi == BuiltInCategory.OST_ConduitFitting ||
+                   bi == BuiltInCategory.OST_CableTrayFitting;
         }
 
         public static bool IsMepCurveElement(Element element) => element is MEPCurve;
@@ -252,19 +252,19 @@ namespace JallaTo.Services
             if (!builtIn.HasValue)
                 return false;
 
-            int bi = (int)builtIn.Value;
-            return bi == (int)BuiltInCategory.OST_Doors ||
-                   bi == (int)BuiltInCategory.OST_Windows ||
-                   bi == (int)BuiltInCategory.OST_SpecialityEquipment ||
-                   bi == (int)BuiltInCategory.OST_Furniture ||
-                   bi == (int)BuiltInCategory.OST_FurnitureSystems ||
-                   bi == (int)BuiltInCategory.OST_Casework ||
-                   bi == (int)BuiltInCategory.OST_FireAlarmDevices ||
-                   bi == (int)BuiltInCategory.OST_SecurityDevices ||
-                   bi == (int)BuiltInCategory.OST_NurseCallDevices ||
-                   bi == (int)BuiltInCategory.OST_CommunicationDevices ||
-                   bi == (int)BuiltInCategory.OST_DataDevices ||
-                   bi == (int)BuiltInCategory.OST_TelephoneDevices;
+            var bi = builtIn.Value;
+            return bi == BuiltInCategory.OST_Doors ||
+                   bi == BuiltInCategory.OST_Windows ||
+                   bi == BuiltInCategory.OST_SpecialityEquipment ||
+                   bi == BuiltInCategory.OST_Furniture ||
+                   bi == BuiltInCategory.OST_FurnitureSystems ||
+                   bi == BuiltInCategory.OST_Casework ||
+                   bi == BuiltInCategory.OST_FireAlarmDevices ||
+                   bi == BuiltInCategory.OST_SecurityDevices ||
+                   bi == BuiltInCategory.OST_NurseCallDevices ||
+                   bi == BuiltInCategory.OST_CommunicationDevices ||
+                   bi == BuiltInCategory.OST_DataDevices ||
+                   bi == BuiltInCategory.OST_TelephoneDevices;
         }
 
         public static bool IsLightingFixtureElement(Element element)
@@ -329,9 +329,9 @@ namespace JallaTo.Services
             if (!builtIn.HasValue)
                 return false;
 
-            int bi = (int)builtIn.Value;
-            return bi == (int)BuiltInCategory.OST_Toposolid ||
-                   bi == (int)BuiltInCategory.OST_Topography;
+            var bi = builtIn.Value;
+            return bi == BuiltInCategory.OST_Toposolid ||
+                   bi == BuiltInCategory.OST_Topography;
         }
 
         private static bool ShouldSkipBuiltInCategory(BuiltInCategory category)
