@@ -105,7 +105,7 @@ namespace JallaTo.UI
             // the call back, and the second call then passes the CheckAccess test.
             if (!Dispatcher.CheckAccess())
             {
-                Dispatcher.Invoke(new Action(delegate { SetStatus(text); }));
+                Dispatcher.Invoke(() => SetStatus(text));
                 return;
             }
 
@@ -314,13 +314,11 @@ namespace JallaTo.UI
 
             // Without a selection (local export before sign-in), the project fields from the
             // previous settings are kept so a later publish still knows them.
-            var chosenProjectId = selected != null ? selected.Id : Settings.ProjectId;
-            var chosenProjectTitle = selected != null ? selected.Label : Settings.ProjectTitle;
             Settings = new GarbevelExportSettings
             {
                 PlatformUrl = _platformUrl,
-                ProjectId = chosenProjectId,
-                ProjectTitle = chosenProjectTitle,
+                ProjectId = selected != null ? selected.Id : Settings.ProjectId,
+                ProjectTitle = selected != null ? selected.Label : Settings.ProjectTitle,
                 PresentationId = selected != null ? selected.Id : Settings.PresentationId,
                 PresentationTitle = selected != null ? selected.Label : Settings.PresentationTitle,
                 ExportDirectory = TxtExportDir.Text?.Trim(),
@@ -350,7 +348,7 @@ namespace JallaTo.UI
             try
             {
                 GarbevelConfigStore.Save(Settings);
-                var progress = new Progress<string>(delegate(string s) { SetStatus(s); });
+                var progress = new Progress<string>(SetStatus);
 
                 // Runs synchronously on the UI thread; the Revit document is passed straight in,
                 // and progress updates reach SetStatus through Progress<string>.
@@ -368,10 +366,8 @@ namespace JallaTo.UI
                     SetStatus("Publishing to Melnomex…");
                     // The upload runs on a pool thread and is then blocked on, so the UI thread
                     // waits without its context being captured by the async upload.
-                    var upload = System.Threading.Tasks.Task.Run(delegate
-                    {
-                        return GarbevelUploadClient.UploadExportAsync(export, Settings);
-                    }).GetAwaiter().GetResult();
+                    var upload = Task.Run(() => GarbevelUploadClient.UploadExportAsync(export, Settings))
+                        .GetAwaiter().GetResult();
 
                     // A failed upload still closes with DialogResult true, because the local
                     // export already succeeded.
