@@ -124,10 +124,10 @@ namespace JallaTo.Services
                 return "(empty)";
             }
 
-            var one = text.Replace('\r', ' ').Replace('\n', ' ').Trim();
+            var oneLine = text.Replace('\r', ' ').Replace('\n', ' ').Trim();
             // Only the first 100 characters are shown, with line breaks flattened, so the error
             // message stays one readable line.
-            return one.Length > 100 ? one.Substring(0, 100) + "..." : one;
+            return oneLine.Length > 100 ? oneLine.Substring(0, 100) + "..." : oneLine;
         }
 
         public static int ResolvePresentationId()
